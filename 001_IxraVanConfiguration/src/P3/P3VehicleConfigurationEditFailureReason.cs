@@ -10,5 +10,5 @@ public enum P3VehicleConfigurationEditFailureReason
     ParameterUnknown,
     ChoiceUnknown,
     ChoiceNotSelectable,
-    ManualValueInvalid
+    ManualValueUnavailable
 }

@@ -1,28 +1,6 @@
 namespace IxraVan.Configuration.P3;
 
 /// <summary>
-/// None is the first member and so the default for a result that carries no detected format.
-/// </summary>
-public enum P3VehicleConfigurationManualValueFormat
-{
-    None,
-    Decimal,
-    Hex
-}
-
-/// <summary>
-/// None is the first member and so the default; a valid result is expected to carry it.
-/// </summary>
-public enum P3VehicleConfigurationManualValueFailureReason
-{
-    None,
-    EmptyInput,
-    InvalidDecimal,
-    InvalidHexadecimal,
-    ValueOutOfRange
-}
-
-/// <summary>
 /// The minimum and maximum are held both as integers and as hex strings, and nothing here checks
 /// that the two forms agree.
 /// </summary>
