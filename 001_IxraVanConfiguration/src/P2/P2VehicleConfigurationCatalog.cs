@@ -14,7 +14,7 @@ public static class P2VehicleConfigurationCatalog
 {
     public const int ValueCount = 140;
     private const string ResourceName = "IxraVan.Configuration.Data.VIDA.p2_cem_m30835f_55f_options_en_ru.csv";
-    private const string ExpectedSha256 = "4F2EC26992190C1DF8194449BF06F5C00198C3452222688C75F74B025D18F76F";
+    private const string ExpectedSha256 = "9D886A405520EFA750B77D67B5CDDE73DEE9EB1833657FE12DF89D60909FA4B0";
     private static readonly HashSet<string> NonSelectableLabels = new(
         ["Faulty value", "Неправильное значение", "Parameter error", "Неверный параметр", "Undefined value", "Неопределяемая величина"],
         StringComparer.OrdinalIgnoreCase);

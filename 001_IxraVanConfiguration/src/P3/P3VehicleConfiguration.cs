@@ -11,7 +11,7 @@ public static class P3VehicleConfigurationCatalog
 {
     public const int ExpectedParameterCount = 252;
     public const string SchemaVersion = "p3-cem-r5f64524-options-en-ru.v1";
-    public const string ExpectedSha256 = "88FD7D02025C5C4C87B0BD55001FFB270174051FCAC709A718E2656C7D497689";
+    public const string ExpectedSha256 = "20EB86A5B610E452A270487D8C2D71BDEE9F1613684558541F6ABCE486630DBE";
     private const string EmbeddedResourceName = "IxraVan.Configuration.Data.VIDA.p3_cem_r5f64524_options_en_ru.csv";
 
     private static readonly HashSet<string> NonSelectableLabels = new(StringComparer.OrdinalIgnoreCase)
