@@ -43,7 +43,7 @@ public class ConfigurationTests
     }
 
     [Fact]
-    public void P2SectorRefusesBadVinCountChecksumAndUnstableReads()
+    public void P2SectorRefusesBadVinCountChecksumUnstableReadsAndUnknownOriginalCodes()
     {
         Assert.Throws<InvalidDataException>(() => P2ConfigurationSector.ReadVin(P2Sector(_ => { }, "YV1SW61R0212345I7")));
         Assert.Throws<InvalidDataException>(() => P2ConfigurationSector.ReadVin(P2Sector(_ => { }, Vin.ToLowerInvariant())));
@@ -56,6 +56,8 @@ public class ConfigurationTests
         var second = P2Sector(_ => { });
         second[0x1000] = 1;
         Assert.Throws<InvalidDataException>(() => P2ConfigurationSector.ConfirmOriginal(P2Sector(_ => { }), second, Vin));
+        var unknown = P2Sector(values => values[1] = 0x42);
+        Assert.Throws<InvalidDataException>(() => P2ConfigurationSector.ConfirmOriginal(unknown, unknown.ToArray(), Vin));
         Assert.Throws<InvalidDataException>(() =>
             P2ConfigurationSector.Apply(P2Sector(_ => { }), Vin, new Dictionary<int, byte> { [1] = 0 }));
     }

@@ -68,9 +68,10 @@ public static class P2ConfigurationSector
             throw new InvalidDataException("P2 configuration Original reads do not match.");
         if (!string.Equals(ReadVin(firstRead), expectedVin, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("P2 configuration Original VIN does not match.");
-        // This call is made only for its validation, which throws on bad data; the decoded rows
-        // are discarded.
-        Decode(firstRead);
+        // Every parameter the catalog defines must hold a code it knows; parameters it does not
+        // define have no codes to check.
+        if (Decode(firstRead).Any(row => !row.IsKnown && P2VehicleConfigurationCatalog.GetOptions(row.Id).Count > 0))
+            throw new InvalidDataException("P2 configuration Original has an unknown FSCP code.");
         return firstRead.ToArray();
     }
 
