@@ -33,15 +33,19 @@ Console.Write("Support record: ");
 SupportDiagnosticFailureCapture.Report(Console.WriteLine, SupportDiagnosticOperationKind.Configuration,
     SupportDiagnosticFailureStage.Configuration, new TimeoutException("CEM did not answer"));
 
-// Remote agent: a no-op package protected for a fresh agent key and opened with it.
+// Remote agent: a no-op package signed with a fresh operator key, protected for a fresh agent key
+// and opened with it by an agent that expects that operator.
 using var agentKey = RSA.Create(2048);
+using var operatorKey = RSA.Create(2048);
 var publicKey = Convert.ToBase64String(agentKey.ExportSubjectPublicKeyInfo());
 var fingerprint = RemoteAgentNoOpPackageProtection.ComputePublicKeyFingerprint(publicKey);
+var operatorFingerprint = RemoteAgentNoOpPackageProtection.ComputePublicKeyFingerprint(
+    Convert.ToBase64String(operatorKey.ExportSubjectPublicKeyInfo()));
 var blob = RemoteAgentNoOpPackageProtection.CreateProtectedBlob(new RemoteAgentNoOpPackagePayload { RequestId = "example-1", Message = "hello" },
-    fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5));
-var opened = RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agentKey, fingerprint);
+    fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5), operatorKey);
+var opened = RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agentKey, fingerprint, operatorFingerprint);
 Console.WriteLine($"Remote agent package: {blob.FileName}, {blob.SizeBytes} bytes, for key {fingerprint[..16]}...; "
-    + $"opened {opened.PackageKind} {opened.RequestId}: {opened.Message}");
+    + $"signed by {operatorFingerprint[..16]}...; opened {opened.PackageKind} {opened.RequestId}: {opened.Message}");
 
 // CEM M30855F identification, read from the stand-in CEM.
 var cem = new StandInCemM30855F("3089472900 AB", "30728411", ["3089560300 A", "3089560400 B", "0030895605"], "0123456789AB");

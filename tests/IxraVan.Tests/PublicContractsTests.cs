@@ -50,13 +50,13 @@ public class PublicContractsTests
         var fingerprint = RemoteAgentNoOpPackageProtection.ComputePublicKeyFingerprint(publicKey);
         var noOp = RemoteAgentNoOpPackageProtection.CreateProtectedBlob(
             new RemoteAgentNoOpPackagePayload { RequestId = "r-1", Message = "hello" }, fingerprint, publicKey,
-            DateTimeOffset.UtcNow.AddMinutes(5));
+            DateTimeOffset.UtcNow.AddMinutes(5), Operator);
         var generic = RemoteAgentGenericExecutionPackageProtection.CreateProtectedBlob(
-            new RemoteAgentGenericExecutionPackagePayload(), fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5));
+            new RemoteAgentGenericExecutionPackagePayload(), fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5), Operator);
 
-        var openedNoOp = RemoteAgentNoOpPackageProtection.OpenProtectedPayload(noOp, agent, fingerprint);
+        var openedNoOp = RemoteAgentNoOpPackageProtection.OpenProtectedPayload(noOp, agent, fingerprint, OperatorFingerprint);
         var openedGeneric = RemoteAgentGenericExecutionPackageProtection.OpenProtectedPayload(
-            Convert.FromBase64String(generic.DataBase64), agent, fingerprint);
+            Convert.FromBase64String(generic.DataBase64), agent, fingerprint, OperatorFingerprint);
         var result = RemoteAgentNoOpPackageProtection.CreateResultBlob(new RemoteAgentNoOpPackageResult { RequestId = "r-1" });
 
         Assert.Equal(Convert.ToHexString(SHA256.HashData(agent.ExportSubjectPublicKeyInfo())), fingerprint);
@@ -68,22 +68,30 @@ public class PublicContractsTests
     }
 
     [Fact]
-    public void ProtectedPackageRefusesAnotherTargetAnotherKindAndAChangedBlob()
+    public void ProtectedPackageRefusesAnotherTargetAnotherKindAnotherOperatorAndAChangedBlob()
     {
         using var agent = RSA.Create(2048);
+        using var otherOperator = RSA.Create(2048);
         var publicKey = Convert.ToBase64String(agent.ExportSubjectPublicKeyInfo());
         var fingerprint = RemoteAgentNoOpPackageProtection.ComputePublicKeyFingerprint(publicKey);
         var blob = RemoteAgentNoOpPackageProtection.CreateProtectedBlob(
-            new RemoteAgentNoOpPackagePayload(), fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5));
+            new RemoteAgentNoOpPackagePayload(), fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5), Operator);
+        var fromOtherOperator = RemoteAgentNoOpPackageProtection.CreateProtectedBlob(
+            new RemoteAgentNoOpPackagePayload(), fingerprint, publicKey, DateTimeOffset.UtcNow.AddMinutes(5), otherOperator);
 
         Assert.Throws<InvalidOperationException>(() =>
-            RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agent, new string('0', 64)));
+            RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agent, new string('0', 64), OperatorFingerprint));
         Assert.Throws<InvalidOperationException>(() =>
-            RemoteAgentGenericExecutionPackageProtection.OpenProtectedPayload(blob, agent, fingerprint));
+            RemoteAgentGenericExecutionPackageProtection.OpenProtectedPayload(blob, agent, fingerprint, OperatorFingerprint));
+        Assert.Throws<InvalidOperationException>(() =>
+            RemoteAgentNoOpPackageProtection.OpenProtectedPayload(fromOtherOperator, agent, fingerprint, OperatorFingerprint));
         blob.Sha256 = new string('0', 64);
         Assert.Throws<InvalidOperationException>(() =>
-            RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agent, fingerprint));
+            RemoteAgentNoOpPackageProtection.OpenProtectedPayload(blob, agent, fingerprint, OperatorFingerprint));
     }
+
+    private static readonly RSA Operator = RSA.Create(2048);
+    private static readonly string OperatorFingerprint = Convert.ToHexString(SHA256.HashData(Operator.ExportSubjectPublicKeyInfo()));
 
     private static PublicUpdateManifest Manifest(params string[] paths) => new()
     {

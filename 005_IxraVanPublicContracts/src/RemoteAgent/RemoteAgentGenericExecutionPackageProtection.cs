@@ -18,7 +18,8 @@ public static class RemoteAgentGenericExecutionPackageProtection
         RemoteAgentGenericExecutionPackagePayload payload,
         string targetAgentKeyFingerprint,
         string targetAgentPublicKeySpkiBase64,
-        DateTimeOffset expiresAtUtc)
+        DateTimeOffset expiresAtUtc,
+        RSA operatorKey)
     {
         ArgumentNullException.ThrowIfNull(payload);
         var targetFingerprint = targetAgentKeyFingerprint?.Trim() ?? string.Empty;
@@ -36,32 +37,37 @@ public static class RemoteAgentGenericExecutionPackageProtection
             targetFingerprint,
             targetAgentPublicKeySpkiBase64,
             issuedAt,
-            expiresAtUtc);
+            expiresAtUtc,
+            operatorKey);
     }
 
     public static RemoteAgentGenericExecutionPackagePayload OpenProtectedPayload(
         OpaqueExecutionBlob blob,
         RSA targetPrivateKey,
-        string expectedTargetAgentKeyFingerprint)
+        string expectedTargetAgentKeyFingerprint,
+        string expectedOperatorKeyFingerprint)
     {
         var protectedPayload = RemoteAgentProtectedPackageProtection.OpenProtectedPayloadBytes(
             blob,
             targetPrivateKey,
             expectedTargetAgentKeyFingerprint,
-            PackageKind);
+            PackageKind,
+            expectedOperatorKeyFingerprint);
         return DeserializePayload(protectedPayload.PayloadBytes);
     }
 
     public static RemoteAgentGenericExecutionPackagePayload OpenProtectedPayload(
         byte[] envelopeBytes,
         RSA targetPrivateKey,
-        string expectedTargetAgentKeyFingerprint)
+        string expectedTargetAgentKeyFingerprint,
+        string expectedOperatorKeyFingerprint)
     {
         var protectedPayload = RemoteAgentProtectedPackageProtection.OpenProtectedPayloadBytes(
             envelopeBytes,
             targetPrivateKey,
             expectedTargetAgentKeyFingerprint,
-            PackageKind);
+            PackageKind,
+            expectedOperatorKeyFingerprint);
         return DeserializePayload(protectedPayload.PayloadBytes);
     }
 

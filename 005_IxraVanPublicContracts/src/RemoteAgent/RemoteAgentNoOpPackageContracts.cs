@@ -39,7 +39,8 @@ public static class RemoteAgentNoOpPackageProtection
         RemoteAgentNoOpPackagePayload payload,
         string targetAgentKeyFingerprint,
         string targetAgentPublicKeySpkiBase64,
-        DateTimeOffset expiresAtUtc)
+        DateTimeOffset expiresAtUtc,
+        RSA operatorKey)
     {
         ArgumentNullException.ThrowIfNull(payload);
         var issuedAt = payload.IssuedAtUtc == default ? DateTimeOffset.UtcNow : payload.IssuedAtUtc;
@@ -54,32 +55,37 @@ public static class RemoteAgentNoOpPackageProtection
             targetAgentKeyFingerprint,
             targetAgentPublicKeySpkiBase64,
             issuedAt,
-            expiresAtUtc);
+            expiresAtUtc,
+            operatorKey);
     }
 
     public static RemoteAgentNoOpPackagePayload OpenProtectedPayload(
         OpaqueExecutionBlob blob,
         RSA targetPrivateKey,
-        string expectedTargetAgentKeyFingerprint)
+        string expectedTargetAgentKeyFingerprint,
+        string expectedOperatorKeyFingerprint)
     {
         var protectedPayload = RemoteAgentProtectedPackageProtection.OpenProtectedPayloadBytes(
             blob,
             targetPrivateKey,
             expectedTargetAgentKeyFingerprint,
-            PackageKind);
+            PackageKind,
+            expectedOperatorKeyFingerprint);
         return DeserializePayload(protectedPayload.PayloadBytes);
     }
 
     public static RemoteAgentNoOpPackagePayload OpenProtectedPayload(
         byte[] envelopeBytes,
         RSA targetPrivateKey,
-        string expectedTargetAgentKeyFingerprint)
+        string expectedTargetAgentKeyFingerprint,
+        string expectedOperatorKeyFingerprint)
     {
         var protectedPayload = RemoteAgentProtectedPackageProtection.OpenProtectedPayloadBytes(
             envelopeBytes,
             targetPrivateKey,
             expectedTargetAgentKeyFingerprint,
-            PackageKind);
+            PackageKind,
+            expectedOperatorKeyFingerprint);
         return DeserializePayload(protectedPayload.PayloadBytes);
     }
 

@@ -43,7 +43,8 @@ public static class RemoteAgentProtectedPackageProtection
         string targetAgentKeyFingerprint,
         string targetAgentPublicKeySpkiBase64,
         DateTimeOffset issuedAtUtc,
-        DateTimeOffset expiresAtUtc)
+        DateTimeOffset expiresAtUtc,
+        RSA operatorKey)
     {
         var normalizedPackageKind = NormalizeRequired(packageKind, nameof(packageKind));
         var normalizedPackageVersion = NormalizeRequired(packageVersion, nameof(packageVersion));
@@ -53,7 +54,6 @@ public static class RemoteAgentProtectedPackageProtection
         ArgumentNullException.ThrowIfNull(packageBytes);
 
         var packageSha256 = Convert.ToHexString(SHA256.HashData(packageBytes));
-        using var operatorKey = RSA.Create(2048);
         var operatorPublicKey = operatorKey.ExportSubjectPublicKeyInfo();
         var operatorFingerprint = Convert.ToHexString(SHA256.HashData(operatorPublicKey));
         var signature = operatorKey.SignData(packageBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
@@ -100,7 +100,8 @@ public static class RemoteAgentProtectedPackageProtection
         OpaqueExecutionBlob blob,
         RSA targetPrivateKey,
         string expectedTargetAgentKeyFingerprint,
-        string expectedPackageKind)
+        string expectedPackageKind,
+        string expectedOperatorKeyFingerprint)
     {
         ArgumentNullException.ThrowIfNull(blob);
         var envelopeBytes = Convert.FromBase64String(NormalizeRequired(blob.DataBase64, nameof(blob.DataBase64)));
@@ -115,19 +116,22 @@ public static class RemoteAgentProtectedPackageProtection
             envelopeBytes,
             targetPrivateKey,
             expectedTargetAgentKeyFingerprint,
-            expectedPackageKind);
+            expectedPackageKind,
+            expectedOperatorKeyFingerprint);
     }
 
     public static RemoteAgentProtectedPayload OpenProtectedPayloadBytes(
         byte[] envelopeBytes,
         RSA targetPrivateKey,
         string expectedTargetAgentKeyFingerprint,
-        string expectedPackageKind)
+        string expectedPackageKind,
+        string expectedOperatorKeyFingerprint)
     {
         ArgumentNullException.ThrowIfNull(envelopeBytes);
         ArgumentNullException.ThrowIfNull(targetPrivateKey);
         var expectedFingerprint = NormalizeRequired(expectedTargetAgentKeyFingerprint, nameof(expectedTargetAgentKeyFingerprint));
         var expectedKind = NormalizeRequired(expectedPackageKind, nameof(expectedPackageKind));
+        var expectedOperator = NormalizeRequired(expectedOperatorKeyFingerprint, nameof(expectedOperatorKeyFingerprint));
 
         var envelope = JsonSerializer.Deserialize<RemoteAgentProtectedPackageEnvelope>(envelopeBytes, JsonOptions)
             ?? throw new InvalidOperationException("Remote agent package envelope is empty.");
@@ -159,7 +163,9 @@ public static class RemoteAgentProtectedPackageProtection
 
         var operatorPublicKey = Convert.FromBase64String(NormalizeRequired(envelope.OperatorPublicKeySpkiBase64, nameof(envelope.OperatorPublicKeySpkiBase64)));
         var operatorFingerprint = Convert.ToHexString(SHA256.HashData(operatorPublicKey));
-        if (!string.Equals(operatorFingerprint, envelope.OperatorKeyFingerprint, StringComparison.OrdinalIgnoreCase))
+        // The embedded key proves authorship only when it is the operator key this side expects.
+        if (!string.Equals(operatorFingerprint, envelope.OperatorKeyFingerprint, StringComparison.OrdinalIgnoreCase) ||
+            !string.Equals(operatorFingerprint, expectedOperator, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidOperationException("Remote agent package operator key fingerprint mismatch.");
         }
