@@ -159,8 +159,11 @@ internal sealed partial class DiagnosticConnectionContext
 
     internal DiagnosticRoute? CemRoute => _cem;
 
-    internal void KeepExtendedSession(DiagnosticRoute route) =>
-        _networks[DiagnosticNativeNetwork.Key(route)].KeepExtendedSession();
+    internal void KeepExtendedSession(DiagnosticRoute route)
+    {
+        // A K-line route has no native network, so there is no keeper to start for it.
+        if (_networks.TryGetValue(DiagnosticNativeNetwork.Key(route), out var network)) network.KeepExtendedSession();
+    }
 
     internal void SetDefaultCemRoute(DiagnosticRoute route)
     {

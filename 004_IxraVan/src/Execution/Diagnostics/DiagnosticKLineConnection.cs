@@ -63,7 +63,9 @@ internal sealed class DiagnosticKLineConnection : IDiagnosticTimingExchange
         _route = route;
         void Initialize()
         {
-            _packets.Dispose();
+            // A relay holds the packets, so it is closed with them before a new one is prepared.
+            if (_relay is not null) _relay.Close();
+            else _packets.Dispose();
             _packets = PreparePackets();
             Thread.Sleep(2000);
             try { _packets.FiveBaudInit(_dice ? (byte)0x2D : _address); }

@@ -184,6 +184,8 @@ internal sealed class DiagnosticNativeExchange : IDiagnosticTimingExchange, IDia
                     throw new TimeoutException("Блок D2 не завершил обработку запроса.");
                 if (assembler.AcceptedFrames == acceptedBefore)
                     nativeSilences++;
+                else
+                    nativeSilences = 0;
                 // Ten polls in a row that add no frame end the wait even while a reply is being
                 // assembled.
                 if (!_raw.HasPendingMessages && (!found && !assembler.ReceivingFrames || nativeSilences >= 10))

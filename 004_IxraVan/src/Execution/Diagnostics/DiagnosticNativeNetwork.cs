@@ -106,11 +106,13 @@ internal sealed class DiagnosticNativeNetwork : IDisposable
         {
             throw new DiagnosticAdapterCleanupException(cleanup);
         }
+        // Cleared so a failed build below never hands out the disposed exchange again.
+        _exchangeKey = null;
         _exchange = new DiagnosticNativeExchange(_connection, route, _library, _vendor, _name, _registration, _channel, _timings, _evidence);
         _exchangeKey = route.Key;
         // The D2 keeper starts once, with the first exchange, and keeps running for later
-        // exchanges.
-        if (route.Protocol == "D2" && _periodic == null)
+        // exchanges; while it is paused, ResumeSessionKeeper starts it again.
+        if (route.Protocol == "D2" && _periodic == null && !_resumeKeeper)
         {
             StartKeeper(() =>
             {

@@ -83,8 +83,8 @@ internal sealed class J2534OwnedConnection
     }
 
     /// <summary>
-    /// Hands a borrowed channel back to the host: raw, ISO and periodic scopes on it must have
-    /// confirmed cleanup first, and its configuration is dropped so later attaches reject it.
+    /// Hands a borrowed channel back to the host: raw, ISO, periodic and K-line scopes on it must
+    /// have confirmed cleanup first, and its configuration is dropped so later attaches reject it.
     /// </summary>
     internal void RetainChannelByHost(uint channel)
     {
@@ -99,6 +99,7 @@ internal sealed class J2534OwnedConnection
         EnsureRawReleased(channel);
         EnsureIsoReleased(channel);
         EnsurePeriodicsReleased(channel);
+        EnsureKLineReleased(channel);
         _channels!.RetainByHost(channel);
         _channelConfiguration.Remove(channel);
     }
@@ -600,9 +601,6 @@ internal sealed class J2534OwnedConnection
         }
         ArgumentNullException.ThrowIfNull(surface);
         EnsureRawReleased(channelId);
-        // Host filters are invalidated before the surface is checked, so a mismatched surface
-        // still leaves them invalidated.
-        _invalidateHostFilters?.Invoke(channelId);
         var channel = _channelConfiguration[channelId];
         // The surface must use the channel protocol, and an extended-only channel requires
         // extended identifiers.
@@ -611,6 +609,9 @@ internal sealed class J2534OwnedConnection
         {
             throw new ArgumentException("Raw CAN reply surface does not match the opened channel.", nameof(surface));
         }
+        // Host filters are invalidated only once the surface matches, so a rejected attach leaves
+        // host reception alone.
+        _invalidateHostFilters?.Invoke(channelId);
         // Capacity is reserved before the operation attaches to the lease, so tracking cannot fail
         // after native state exists.
         _rawOperations.EnsureCapacity(checked(_rawOperations.Count + 1));

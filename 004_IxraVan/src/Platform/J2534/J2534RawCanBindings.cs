@@ -106,9 +106,8 @@ internal sealed class J2534RawCanBindings
             var requested = count;
             var started = Stopwatch.GetTimestamp();
             var status = _read(channel, messages, ref count, timeout);
-            // Elapsed time is in Stopwatch ticks, not nanoseconds, unless the tick frequency
-            // happens to be one per nanosecond.
-            var elapsedNs = Stopwatch.GetTimestamp() - started;
+            // Stopwatch ticks are converted, since their frequency differs between platforms.
+            var elapsedNs = (long)Stopwatch.GetElapsedTime(started).TotalNanoseconds;
             try
             {
                 observer(new J2534NativeMessageApi.ReadResult(
