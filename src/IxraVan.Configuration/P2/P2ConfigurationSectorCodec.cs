@@ -48,9 +48,9 @@ public static class P2ConfigurationSector
         RequireSector(sector);
         // The count byte must be exactly 140; any other value is rejected before the values are
         // read.
-        if (sector[CountOffset] != 140)
+        if (sector[CountOffset] != P2VehicleConfigurationCatalog.ValueCount)
             throw new InvalidDataException("P2 configuration sector count is invalid.");
-        return P2VehicleConfigurationCatalog.Decode(sector.Slice(ValuesOffset, 140), sector[ChecksumOffset]);
+        return P2VehicleConfigurationCatalog.Decode(sector.Slice(ValuesOffset, P2VehicleConfigurationCatalog.ValueCount), sector[ChecksumOffset]);
     }
 
     /// <summary>
@@ -105,20 +105,20 @@ public static class P2ConfigurationSector
         var next = (byte[])originalSector.Clone();
         foreach (var (parameterId, value) in edits)
         {
-            if (parameterId is < 1 or > 140)
+            if (parameterId is < 1 or > P2VehicleConfigurationCatalog.ValueCount)
                 throw new InvalidDataException("P2 configuration parameter ID is invalid.");
             // Parameter N is stored at 0x102 + N - 1, so parameter 1 is at 0x102 and parameter 140
             // at 0x18D.
             next[ValuesOffset + parameterId - 1] = value;
         }
         // Edits that only repeat the current values are rejected, just like an empty edit set.
-        if (next.AsSpan(ValuesOffset, 140)
-                .SequenceEqual(originalSector.AsSpan(ValuesOffset, 140)))
+        if (next.AsSpan(ValuesOffset, P2VehicleConfigurationCatalog.ValueCount)
+                .SequenceEqual(originalSector.AsSpan(ValuesOffset, P2VehicleConfigurationCatalog.ValueCount)))
             throw new InvalidDataException("P2 configuration is unchanged.");
         // The checksum covers only the 140 values and wraps modulo 256; the VIN and the count byte
         // are not included.
         byte sum = 0;
-        foreach (var value in next.AsSpan(ValuesOffset, 140))
+        foreach (var value in next.AsSpan(ValuesOffset, P2VehicleConfigurationCatalog.ValueCount))
             sum = (byte)(sum + value);
         next[ChecksumOffset] = sum;
         // Decoding the result rejects an image that fails decoding, for example one whose new

@@ -177,7 +177,7 @@ public sealed class P2VehicleConfigurationEditState
         ValidateParameterId(parameterId);
         // Setting bytes start at sector offset 258, so parameter 1 is byte 258 and parameter 140
         // is byte 397.
-        return _edits.TryGetValue(parameterId, out var value) ? value : _originalSector[258 + parameterId - 1];
+        return _edits.TryGetValue(parameterId, out var value) ? value : _originalSector[P2ConfigurationSector.ValuesOffset + parameterId - 1];
     }
 
     public P2VehicleConfigurationEditState ApplyChoice(int parameterId, byte value)
@@ -204,7 +204,7 @@ public sealed class P2VehicleConfigurationEditState
     public P2VehicleConfigurationEditState Reset(int parameterId)
     {
         ValidateParameterId(parameterId);
-        return WithValue(parameterId, _originalSector[258 + parameterId - 1]);
+        return WithValue(parameterId, _originalSector[P2ConfigurationSector.ValuesOffset + parameterId - 1]);
     }
 
     public byte[] ProjectSector()
@@ -217,7 +217,7 @@ public sealed class P2VehicleConfigurationEditState
     private P2VehicleConfigurationEditState WithValue(int parameterId, byte value)
     {
         var next = new SortedDictionary<int, byte>(_edits);
-        var original = _originalSector[258 + parameterId - 1];
+        var original = _originalSector[P2ConfigurationSector.ValuesOffset + parameterId - 1];
         // Setting a value back to the original drops the edit, so HasChanges becomes false again
         // after undoing everything.
         if (value == original) next.Remove(parameterId);

@@ -72,7 +72,6 @@ public static class P3VehicleConfigurationCatalog
         // ToDictionary throw.
         Dictionary<string, int> headerMap = SplitCsvLine(lines[0])
             .Select(header => header.TrimStart('\uFEFF'))
-            .ToArray()
             .Select((header, index) => new { header, index })
             .ToDictionary(item => item.header, item => item.index, StringComparer.OrdinalIgnoreCase);
         List<OptionCsvRow> rows = [];

@@ -128,7 +128,7 @@ public static class P3VehicleConfigurationManualValueValidator
     internal static bool HasCanonicalSchema(IReadOnlyList<P3VehicleConfigurationSelection> selections)
     {
         // The count must be exactly 252, and each entry's Id must equal its position plus one.
-        if (selections.Count != 252) {
+        if (selections.Count != P3VehicleConfigurationCatalog.ExpectedParameterCount) {
             return false;
         }
         for (var index = 0; index < selections.Count; index++) {

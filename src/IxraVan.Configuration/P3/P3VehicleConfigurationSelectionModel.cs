@@ -16,7 +16,8 @@ public static class P3VehicleConfigurationSelectionModel
         ArgumentNullException.ThrowIfNull(definitions);
         // Both lists must hold exactly 252 entries, because each row is paired with the definition
         // at the same index.
-        if (snapshot.Rows.Count != 252 || definitions.Count != 252)
+        if (snapshot.Rows.Count != P3VehicleConfigurationCatalog.ExpectedParameterCount
+            || definitions.Count != P3VehicleConfigurationCatalog.ExpectedParameterCount)
             throw new InvalidDataException("Для выбора конфигурации требуется полный список 1..252.");
         var result = new P3VehicleConfigurationSelection[snapshot.Rows.Count];
         for (var i = 0; i < result.Length; i++)
@@ -60,13 +61,13 @@ public static class P3VehicleConfigurationStableIds
     {
         // Six characters is exactly "p3." plus three digits, and the range check keeps every digit
         // computed in the prefix match between 0 and 9.
-        if (stableId is null || stableId.Length != 6 || parameterId is < 1 or > 252) return false;
+        if (stableId is null || stableId.Length != 6 || parameterId is < 1 or > P3VehicleConfigurationCatalog.ExpectedParameterCount) return false;
         return MatchesParameterPrefix(stableId, parameterId);
     }
 
     internal static bool MatchesChoice(string? stableId, int parameterId, byte value)
     {
-        if (stableId is null || stableId.Length != 9 || parameterId is < 1 or > 252 ||
+        if (stableId is null || stableId.Length != 9 || parameterId is < 1 or > P3VehicleConfigurationCatalog.ExpectedParameterCount ||
             !MatchesParameterPrefix(stableId, parameterId)) return false;
         // Only uppercase hex matches, so "p3.007.0a" is not accepted as the key for 0x0A.
         return stableId[6] == '.' && stableId[7] == ToUpperHex(value >> 4) &&
@@ -89,9 +90,9 @@ public static class P3VehicleConfigurationStableIds
 
     private static void ValidateParameterId(int parameterId)
     {
-        if (parameterId is < 1 or > 252)
+        if (parameterId is < 1 or > P3VehicleConfigurationCatalog.ExpectedParameterCount)
             throw new ArgumentOutOfRangeException(nameof(parameterId), parameterId,
-                $"Идентификатор параметра должен быть в диапазоне 1..{252}.");
+                $"Идентификатор параметра должен быть в диапазоне 1..{P3VehicleConfigurationCatalog.ExpectedParameterCount}.");
     }
 }
 
@@ -133,7 +134,7 @@ public static class TftCemConfigurationEdits
     {
         // 254 bytes is the count byte, the checksum byte and 252 values, and the count byte must
         // say 252.
-        if (configuration.Length != 254 || configuration[0] != 252)
+        if (configuration.Length != 254 || configuration[0] != P3VehicleConfigurationCatalog.ExpectedParameterCount)
             throw new InvalidDataException("Incomplete CEM F106 configuration.");
         if (sensors is not (1 or 2))
             throw new ArgumentOutOfRangeException(nameof(sensors));
