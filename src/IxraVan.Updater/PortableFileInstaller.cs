@@ -216,7 +216,7 @@ internal sealed class PortableInstallJournal
         // The file set must be exactly the union of both manifests' components plus the package
         // manifest, with no duplicates after normalisation.
         var expected = previous.Keys.Union(candidate.Keys, StringComparer.OrdinalIgnoreCase)
-            .Append("ixravan.package.manifest.json").ToArray();
+            .Append(PortableInstallPlan.ManifestFileName).ToArray();
         if (journal.Files.Length != expected.Length || journal.Files
             .Select(file => PortableInstallPaths.Normalize(file.RelativePath))
             .Distinct(StringComparer.OrdinalIgnoreCase).Count() != expected.Length)
