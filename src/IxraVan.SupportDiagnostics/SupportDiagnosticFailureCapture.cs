@@ -136,7 +136,7 @@ public static class SupportDiagnosticFailureCapture
             ?? Value<long>(error, "ixravan.configuration.txElapsedMs");
         SupportDiagnosticNativeApi? nativeApi = Value<SupportDiagnosticNativeApi>(error, "ixravan.diagnostic.nativeApi");
         // A TX status without an API is treated as a write fault.
-        if (!nativeApi.HasValue && (Value<int>(error, "ixravan.configuration.txStatus")) is not null)
+        if (!nativeApi.HasValue && Value<int>(error, "ixravan.configuration.txStatus") is not null)
         {
             // Current TX faults expose only the status. Report the phase and measurements
             // without burdening every caller with an unrelated existing wrapper signature.

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace IxraVan.SupportDiagnostics;
 
 public sealed record SupportDiagnosticReport(
@@ -21,14 +23,14 @@ public sealed record SupportDiagnosticReport(
     /// Failures is omitted from the JSON when null, so readers must treat a missing property as
     /// null rather than as an empty array; an empty array is still written.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public SupportDiagnosticFailure[]? Failures { get; init; }
 
     /// <summary>
     /// Logs follows the same rule: null drops the property from the JSON, while an empty array is
     /// written.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public SupportDiagnosticLogAttachment[]? Logs { get; init; }
 }
 
