@@ -63,7 +63,7 @@ namespace IxraVan.PublicContracts.Updates
             manifest ??= new PublicUpdateManifest();
 
             // Line order and key names are part of the format. Reordering changes every hash.
-            List<string> writer = new()
+            List<string> lines = new()
             {
                 FormatNumber("schemaVersion", manifest.SchemaVersion),
                 FormatText("productVersion", manifest.ProductVersion),
@@ -79,17 +79,17 @@ namespace IxraVan.PublicContracts.Updates
 
             // Placed between releaseChannel and mandatoryUpdate only in the signature payload.
             if (includePackageHash)
-                writer.Add(FormatText("packageHash", NormalizeUpperHex(manifest.PackageHash)));
+                lines.Add(FormatText("packageHash", NormalizeUpperHex(manifest.PackageHash)));
 
-            writer.Add(FormatBool("mandatoryUpdate", manifest.MandatoryUpdate));
-            writer.Add(FormatBool("rollbackAllowed", manifest.RollbackAllowed));
-            writer.Add(FormatText("compatibilityNotes", manifest.CompatibilityNotes));
-            writer.Add(FormatText("downloadUri", manifest.DownloadUri));
-            writer.Add(FormatText("downloadPackageSha256", NormalizeUpperHex(manifest.DownloadPackageSha256)));
-            writer.Add(FormatNumber("downloadPackageSizeBytes", manifest.DownloadPackageSizeBytes));
+            lines.Add(FormatBool("mandatoryUpdate", manifest.MandatoryUpdate));
+            lines.Add(FormatBool("rollbackAllowed", manifest.RollbackAllowed));
+            lines.Add(FormatText("compatibilityNotes", manifest.CompatibilityNotes));
+            lines.Add(FormatText("downloadUri", manifest.DownloadUri));
+            lines.Add(FormatText("downloadPackageSha256", NormalizeUpperHex(manifest.DownloadPackageSha256)));
+            lines.Add(FormatNumber("downloadPackageSizeBytes", manifest.DownloadPackageSizeBytes));
             // A default timestamp is written as empty text. Other values become UTC round-trip
             // ("O") text.
-            writer.Add(FormatText(
+            lines.Add(FormatText(
                 "publishedAtUtc",
                 manifest.PublishedAtUtc == default
                     ? string.Empty
@@ -105,22 +105,22 @@ namespace IxraVan.PublicContracts.Updates
 
             // The count precedes the entries, so adding or removing a component always changes the
             // payload.
-            writer.Add(FormatNumber("componentCount", ordered.Length));
+            lines.Add(FormatNumber("componentCount", ordered.Length));
 
             for (int index = 0; index < ordered.Length; index++)
             {
                 PublicUpdateComponentManifest component = ordered[index];
                 string prefix = "component[" + index.ToString(CultureInfo.InvariantCulture) + "].";
-                writer.Add(FormatText(prefix + "componentName", component.ComponentName));
-                writer.Add(FormatText(prefix + "version", component.Version));
-                writer.Add(FormatText(prefix + "relativePath", NormalizeRelativePath(component.RelativePath)));
-                writer.Add(FormatText(prefix + "sha256", NormalizeUpperHex(component.Sha256)));
-                writer.Add(FormatNumber(prefix + "sizeBytes", component.SizeBytes));
-                writer.Add(FormatBool(prefix + "restartRequired", component.RestartRequired));
+                lines.Add(FormatText(prefix + "componentName", component.ComponentName));
+                lines.Add(FormatText(prefix + "version", component.Version));
+                lines.Add(FormatText(prefix + "relativePath", NormalizeRelativePath(component.RelativePath)));
+                lines.Add(FormatText(prefix + "sha256", NormalizeUpperHex(component.Sha256)));
+                lines.Add(FormatNumber(prefix + "sizeBytes", component.SizeBytes));
+                lines.Add(FormatBool(prefix + "restartRequired", component.RestartRequired));
             }
 
             // Lines are joined with "\n" and have no trailing newline.
-            return Encoding.UTF8.GetBytes(string.Join("\n", writer));
+            return Encoding.UTF8.GetBytes(string.Join("\n", lines));
         }
 
         private static string NormalizeRelativePath(string? path)
