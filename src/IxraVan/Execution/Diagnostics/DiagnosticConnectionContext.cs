@@ -70,7 +70,7 @@ internal sealed partial class DiagnosticConnectionContext
     {
         return Execute(() =>
         {
-            var exchange = SelectExchange(route);
+            SelectExchange(route);
             return body(new DiagnosticConnectionExchange(this, route));
         });
     }

@@ -159,7 +159,7 @@ internal sealed class DiagnosticKLineConnection : IDiagnosticTimingExchange
             $"status={sent.Status}; requested={sent.RequestedMessageCount}; reported={sent.ReportedMessageCount}");
         var blankPolls = 0;
         var pendingResponses = 0;
-        var pendingFailure = (NegativeDiagnosticResponseException?)null;
+        NegativeDiagnosticResponseException? pendingFailure = null;
         var receiveTimeout = (uint)(_dice
             ? DiagnosticDiceKLineTiming.ReadTimeout(
                 _route?.VariantId ?? 0,
@@ -220,7 +220,7 @@ internal sealed class DiagnosticKLineConnection : IDiagnosticTimingExchange
         _initialized = false;
         // With _dice set, the session-end request goes to address 0x2D, the same one the init
         // used.
-        if (_dice) _address = (byte)0x2D;
+        if (_dice) _address = 0x2D;
         try { Exchange([0xA0], 1000); }
         catch (Exception error) { throw new DiagnosticAdapterCleanupException(error); }
     }

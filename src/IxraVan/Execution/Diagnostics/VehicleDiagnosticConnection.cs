@@ -268,11 +268,9 @@ public sealed class VehicleDiagnosticConnection
         DiagnosticVehicle vehicle) =>
         CommandAsync(context =>
         {
-            // This result is overwritten on the next line, because power mode is checked on the
-            // context route after the defaults have been set.
-            DiagnosticRoute? route = SelectCemRoute(catalog, vehicle);
+            // Power mode is checked on the context route after the defaults have been set.
             SetDefaultCemRoutes(catalog, vehicle, context);
-            route = context.CemRoute;
+            DiagnosticRoute? route = context.CemRoute;
             return Task.FromResult(route is null
                 ? DiagnosticPowerState.Unavailable
                 : context.Execute(route, io => DiagnosticPowerMode.Check(
@@ -338,7 +336,7 @@ public sealed class VehicleDiagnosticConnection
                                                      r.GatewayAddress is null);
                             if (gateway is not null)
                             {
-                                context.Execute(gateway, reset => reset.Exchange([17, 129], 1200));
+                                context.Execute(gateway, reset => reset.Exchange([0x11, 0x81], 1200));
                             }
                         }, d => Thread.Sleep(d));
                 }));

@@ -68,24 +68,24 @@ internal sealed class J2534HostKLineOperation : IDisposable
         using var call = _lease.EnterCall(); EnsureActive();
         // Byte 0 holds the target address and bytes 1..16 receive the keywords, so one 17-byte
         // block serves as both input and output.
-        var address1 = Marshal.AllocHGlobal(17);
+        var buffer = Marshal.AllocHGlobal(17);
         var inputBytes = Marshal.AllocHGlobal(Marshal.SizeOf<ByteArray>());
         var outputBytes = Marshal.AllocHGlobal(Marshal.SizeOf<ByteArray>());
         try
         {
-            Marshal.WriteByte(address1, address);
-            Marshal.StructureToPtr(new ByteArray { Count = 1, Bytes = address1 }, inputBytes, false);
+            Marshal.WriteByte(buffer, address);
+            Marshal.StructureToPtr(new ByteArray { Count = 1, Bytes = buffer }, inputBytes, false);
             Marshal.StructureToPtr(new ByteArray { Count = 16,
-                Bytes = IntPtr.Add(address1, 1) }, outputBytes, false);
+                Bytes = IntPtr.Add(buffer, 1) }, outputBytes, false);
             RequireSuccess(_ioctl(_channel, 4u, inputBytes, outputBytes), "ISO9141 FIVE_BAUD_INIT");
             var output = Marshal.PtrToStructure<ByteArray>(outputBytes);
             // Exactly two keyword bytes are accepted, and the adapter must have written them into
             // the buffer it was given; any other count or pointer is rejected before copying.
             if (output.Count != 2 ||
-                output.Bytes != IntPtr.Add(address1, 1)) throw new IOException("Invalid FIVE_BAUD_INIT keyword count or output bounds.");
+                output.Bytes != IntPtr.Add(buffer, 1)) throw new IOException("Invalid FIVE_BAUD_INIT keyword count or output bounds.");
             var result = new byte[checked((int)output.Count)]; Marshal.Copy(output.Bytes, result, 0, result.Length); return result;
         }
-        finally { Marshal.FreeHGlobal(outputBytes); Marshal.FreeHGlobal(inputBytes); Marshal.FreeHGlobal(address1); }
+        finally { Marshal.FreeHGlobal(outputBytes); Marshal.FreeHGlobal(inputBytes); Marshal.FreeHGlobal(buffer); }
     }
 
     internal void StartPacket(byte[] packet, uint interval)

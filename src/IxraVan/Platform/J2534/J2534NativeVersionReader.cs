@@ -36,7 +36,7 @@ internal sealed class J2534NativeVersionReader
 
     internal J2534NativeVersionResult Read(uint deviceId)
     {
-        // Category: Reset-safety; guarded 80-byte firmware/driver/API destinations and no channel/ioctl/I/O.
+        // Guarded 80-byte firmware/driver/API destinations and no channel/ioctl/I/O.
         var snapshot = new byte[TotalBufferSize];
         // One native block holds three adjacent 80-byte destinations: firmware at 0, DLL at 80 and
         // API at 160.
@@ -56,13 +56,13 @@ internal sealed class J2534NativeVersionReader
             Marshal.Copy(bytes, snapshot, 0, snapshot.Length);
             // The search is limited to each 80-byte window, so an unterminated field yields -1
             // instead of running into the next field.
-            int firstLength = FindTerminator(snapshot, 0);
+            int firmwareLength = FindTerminator(snapshot, 0);
             int driverLength = FindTerminator(snapshot, VersionBufferSize);
             int apiLength = FindTerminator(snapshot, VersionBufferSize * 2);
-            if (firstLength < 0 || driverLength < 0 || apiLength < 0)
+            if (firmwareLength < 0 || driverLength < 0 || apiLength < 0)
                 return new(status, false, string.Empty, string.Empty, string.Empty);
             return new(status, true,
-                Marshal.PtrToStringAnsi(bytes, firstLength) ?? string.Empty,
+                Marshal.PtrToStringAnsi(bytes, firmwareLength) ?? string.Empty,
                 Marshal.PtrToStringAnsi(nint.Add(bytes, VersionBufferSize), driverLength) ?? string.Empty,
                 Marshal.PtrToStringAnsi(nint.Add(bytes, VersionBufferSize * 2), apiLength) ?? string.Empty);
         }

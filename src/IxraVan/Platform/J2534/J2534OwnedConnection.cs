@@ -526,9 +526,9 @@ internal sealed class J2534OwnedConnection
         _periodics.EnsureCapacity(checked(_periodics.Count + 1));
         nint start = J2534ConnectionBindings.Require(_resolve, "PassThruStartPeriodicMsg");
         nint stop = J2534ConnectionBindings.Require(_resolve, "PassThruStopPeriodicMsg");
-        var pStart = Marshal.GetDelegateForFunctionPointer<J2534NativePeriodicApi.StartMsg>(start);
-        var pStop = Marshal.GetDelegateForFunctionPointer<J2534NativeApi.StopPeriodicMsg>(stop);
-        J2534HostPeriodicMessages periodic = J2534HostPeriodicMessages.AttachToLease(_lease, channelId, channel.Protocol, extended, pStart, pStop);
+        var startPeriodic = Marshal.GetDelegateForFunctionPointer<J2534NativePeriodicApi.StartMsg>(start);
+        var stopPeriodic = Marshal.GetDelegateForFunctionPointer<J2534NativeApi.StopPeriodicMsg>(stop);
+        J2534HostPeriodicMessages periodic = J2534HostPeriodicMessages.AttachToLease(_lease, channelId, channel.Protocol, extended, startPeriodic, stopPeriodic);
         _periodics.Add((channelId, periodic));
         return periodic;
     }

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 /// <summary>Owned J2534 diagnostic K-Line backend with a DiCE firmware gate.</summary>
 internal static class J2534OwnedDiagnosticKLineBackend
 {
-    /// <summary>Reviewed VIDA-specific DiCE DLL firmware gate.</summary>
+    /// <summary>VIDA-specific DiCE DLL firmware gate.</summary>
     private static readonly Version DiceKLineSessionFirmware = new(5, 6, 2);
 
     /// <summary>Opens the K-Line channel as protocol 3 at 10.4 kbit/s without taking ownership of normalized pin/operation semantics.</summary>

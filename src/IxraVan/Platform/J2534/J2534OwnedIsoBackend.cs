@@ -28,8 +28,8 @@ internal static class J2534OwnedIsoBackend
         // opened.
         if (family == J2534DriverFamily.Dice && !(high == 3 && low == 11 || high == 6 && low == 14))
             throw new NotSupportedException("DiCE ISO route is not defined for the requested pins.");
-        // Category: Contract (optional driver-local protocol preference, not a cross-driver operation-family claim).
-        var primary = family == J2534DriverFamily.Dice
+        // Optional driver-local protocol preference, not a cross-driver operation-family claim.
+        var plan = family == J2534DriverFamily.Dice
             ? [new J2534NativeChannelRequest((uint)J2534NativeProtocol.Iso15765, normalModePinSelector | flags, baud)]
             : new[]
             {
@@ -37,22 +37,22 @@ internal static class J2534OwnedIsoBackend
                     (uint)J2534NativeProtocol.Iso15765PinSwitched, flags, baud),
                 new J2534NativeChannelRequest((uint)J2534NativeProtocol.Iso15765, flags, baud)
             };
-        J2534PreparedNativeChannel protocol = J2534OwnedChannelPreparation
-            .OpenFirst(connection, primary, true)
+        J2534PreparedNativeChannel channel = J2534OwnedChannelPreparation
+            .OpenFirst(connection, plan, true)
             ?? throw new System.IO.IOException("ISO15765 channel preparation failed.");
         // Observe only the driver-accepted channel; do not pacify or hide the caller's decision to close it.
-        prepared?.Invoke(protocol);
+        prepared?.Invoke(channel);
         J2534CanPinRoute selector = family == J2534DriverFamily.Dice
-            ? J2534CanPinRoute.Fixed(high, low, protocol.ProtocolId, protocol.Flags, baud, "VIDA VehCom2 physical CAN selector; reviewed DiCE ISO settings in Platform/J2534.")
+            ? J2534CanPinRoute.Fixed(high, low, channel.ProtocolId, channel.Flags, baud, "VIDA VehCom2 physical CAN selector; reviewed DiCE ISO settings in Platform/J2534.")
             : J2534CanPinRoute.ConfigureOrConfirm(high, low);
-        // Category: Send (bus-wide pin envelope; message IDs remain bounded BYTE_ARRAY operations, not publicly configured SET_CONFIG).
-        connection.ConfirmCanPins(protocol, selector);
+        // Bus-wide pin envelope; message IDs remain bounded BYTE_ARRAY operations, not publicly configured SET_CONFIG.
+        connection.ConfirmCanPins(channel, selector);
         // Only DiCE receives explicit configuration values, and any failing status from that call
         // throws.
         if (family == J2534DriverFamily.Dice)
         {
-            // Category: Send (data rate, no loopback, zero ISO 15765 block size and separation time, 80 % bit sample point).
-            J2534NativeCallStatus.RequireSuccess(connection.SetChannelValues(protocol.ChannelId,
+            // Data rate, no loopback, zero ISO 15765 block size and separation time, 80 % bit sample point.
+            J2534NativeCallStatus.RequireSuccess(connection.SetChannelValues(channel.ChannelId,
             [
                 new(J2534NativeConfigParameter.DataRate, baud),
                 new(J2534NativeConfigParameter.LoopBack, 0),
@@ -62,6 +62,6 @@ internal static class J2534OwnedIsoBackend
             ]), "DiCE ISO SET_CONFIG");
         }
 
-        return protocol;
+        return channel;
     }
 }

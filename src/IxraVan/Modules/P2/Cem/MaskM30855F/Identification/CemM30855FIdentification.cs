@@ -9,7 +9,7 @@ using System.Threading;
 using IxraVan.Contracts.Ecu;
 
 /// <summary>
-/// Reads the CEM M30855F identification subjects used by the reviewed legacy ECU diagnostics tool:
+/// Reads the CEM M30855F identification subjects used by the legacy ECU diagnostics tool:
 /// supplier hardware number, software number, diagnostic number, and serial. Callers configure ISO 15765 at 500 kbit/s
 /// before invoking this contract; this class owns only the bounded module request and response protocol.
 /// </summary>
@@ -21,10 +21,10 @@ public static class CemM30855FIdentification
     /// <summary>29-bit legacy CEM response CAN identifier.</summary>
     public const uint RxId = 0x0120_0003;
 
-    /// <summary>Normal vehicle K-CAN high pin selected by the reviewed VIDA connection recipe.</summary>
+    /// <summary>Normal vehicle K-CAN high pin selected by the VIDA connection recipe.</summary>
     public const byte CanHighPin = 6;
 
-    /// <summary>Normal vehicle K-CAN low pin selected by the reviewed VIDA connection recipe.</summary>
+    /// <summary>Normal vehicle K-CAN low pin selected by the VIDA connection recipe.</summary>
     public const byte CanLowPin = 14;
 
     /// <summary>Normal vehicle K-CAN baud rate.</summary>
@@ -48,7 +48,7 @@ public static class CemM30855FIdentification
     }
 
     /// <summary>
-    /// Performs only the reviewed reset and hardware-number request for diagnostic module probing.
+    /// Performs only the reset and hardware-number request for diagnostic module probing.
     /// </summary>
     /// <param name="io">Caller-owned CAN operation boundary.</param>
     /// <param name="clock">Optional shared timeout clock.</param>
@@ -84,24 +84,24 @@ public static class CemM30855FIdentification
         var serial = string.Empty;
         IReadOnlyList<string> software = Array.Empty<string>();
 
-        // Category: Contract (protocol progress reporting; bounded percentages only).
+        // Protocol progress reporting; bounded percentages only.
         CemM30855FFeedback.Report(progress, 0);
-        // Category: Reset-safety (flush the adapter once before write; no receive drain).
+        // Flush the adapter once before write; no receive drain.
         io.PrepareReplyWindow(flush: true);
-        // Category: Send (module reset and katalognummer).
+        // Module reset and catalog number.
         WriteFrame([0xCF, 0x50, 0xA3, 0x02, 0x03, 0xA5, 0xA5, 0x00], io, clock);
-        // Category: Receive (finite routing response check).
+        // Finite routing response check.
         if (!WaitForRoutingResponse(io, clock, ref sawResponse)) { CemM30855FFeedback.Report(progress, 100); return new(sawResponse, hardware, diagnostic, serial, software); }
         // The routing check succeeded; every later stage issues its own request and has its own 5
         // s bound.
         CemM30855FFeedback.Report(progress, 10);
-        // Category: Receive (diagnostic identifier; the older legacy request byte is preserved).
-        var katalog = StartCollection(0xE0, [0x8F], clock, io, ref sawResponse);
+        // Diagnostic identifier; the older legacy request byte is preserved.
+        var identifierFrames = StartCollection(0xE0, [0x8F], clock, io, ref sawResponse);
         CemM30855FFeedback.Report(progress, 25);
         // An empty first collection means the module never answered the identifier query, so the
         // remaining requests are skipped and only the 100 report follows.
-        if (katalog.Count > 0) {
-            // Category: Receive (hardware and diagnostic module numbers).
+        if (identifierFrames.Count > 0) {
+            // Hardware and diagnostic module numbers.
             var hardwareFrames = StartCollection(0xF0, [0x8F, 0x09, 0x4C], clock, io, ref sawResponse);
             if (HasAll(hardwareFrames, [0x8F, 0x09, 0x4C])) {
                 CemM30855FIdentificationDecoder.Hardware(hardwareFrames, out hardware, out diagnostic);
@@ -114,14 +114,14 @@ public static class CemM30855FIdentification
             }
 
             CemM30855FFeedback.Report(progress, 50);
-            // Category: Receive (software/spare-part numbers on the response tail).
+            // Software/spare-part numbers on the response tail.
             var softwareFrames = StartCollection(0xF5, [0x8F, 0x09, 0x0A, 0x0B, 0x0C], clock, io, ref sawResponse, true);
             if (HasAll(softwareFrames, [0x8F, 0x09, 0x0A, 0x0B, 0x0C])) {
                 software = CemM30855FIdentificationDecoder.Software(softwareFrames);
             }
 
             CemM30855FFeedback.Report(progress, 75);
-            // Category: Receive (serial number).
+            // Serial number.
             var serialFrames = StartCollection(0xF8, [0x8F, 0x09], clock, io, ref sawResponse);
             if (HasAll(serialFrames, [0x8F, 0x09])) {
                 serial = CemM30855FIdentificationDecoder.Serial(serialFrames);
@@ -140,7 +140,7 @@ public static class CemM30855FIdentification
 
     private static void WriteFrame(byte[] payload, ICemM30855FCanIo io, TimeProvider clock)
     {
-        // Category: Send (single shared ISO 15765 operation boundary).
+        // Single shared ISO 15765 operation boundary.
         io.SendOnce(new CanOperationFrame(TxId, payload), 20);
         // Fixed 12 ms gap after each send, before any receive starts.
         io.Delay(12);
@@ -148,7 +148,7 @@ public static class CemM30855FIdentification
 
     private static bool WaitForRoutingResponse(ICemM30855FCanIo io, TimeProvider clock, ref bool sawResponse)
     {
-        // Category: Receive (5 s finite routing-response wait).
+        // 5 s finite routing-response wait.
         var started = clock.GetTimestamp();
         ReadOnlySpan<byte> expected = [0xCB, 0x50, 0xE3, 0x02];
         // Frames from other CAN identifiers do not end the wait; only the 5 s budget does. A
@@ -170,7 +170,7 @@ public static class CemM30855FIdentification
 
     private static Dictionary<byte, byte[]> StartCollection(byte command, byte[] required, TimeProvider clock, ICemM30855FCanIo io, ref bool sawResponse, bool collectTail = false)
     {
-        // Category: Receive (module query; bounded eight-frame pages).
+        // Module query; bounded eight-frame pages.
         WriteFrame([0xCB, 0x50, 0xB9, command, 0, 0, 0, 0], io, clock);
         var started = clock.GetTimestamp();
         var lastFrame = started;
