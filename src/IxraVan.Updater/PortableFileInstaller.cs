@@ -93,8 +93,8 @@ internal static class PortableFileInstaller
             using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(journal));
             // Journals for a different install root are skipped rather than treated as errors, so
             // several portable copies can share one sessions folder.
-            if (document.RootElement.GetProperty("InstallRoot").GetString() is not { } jp) continue;
-            if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(jp)),
+            if (document.RootElement.GetProperty("InstallRoot").GetString() is not { } journalRoot) continue;
+            if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(journalRoot)),
                     Path.TrimEndingDirectorySeparator(Path.GetFullPath(installRoot)), StringComparison.OrdinalIgnoreCase))
                 continue;
             var saved = PortableInstallJournal.Load(backup, installRoot);

@@ -51,9 +51,9 @@ internal static class UpdateConsoleProgress
         var text = label + ": " + percent + "%";
         if (showMegabytes)
         {
-            var c = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
-            text += " — " + (completed / 1048576.0).ToString("0.0", c)
-                + " из " + (total / 1048576.0).ToString("0.0", c) + " МБ";
+            var culture = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+            text += " — " + (completed / 1048576.0).ToString("0.0", culture)
+                + " из " + (total / 1048576.0).ToString("0.0", culture) + " МБ";
         }
 
         try

@@ -42,16 +42,16 @@ internal static class CemM30855FIdentificationDecoder
         return ToHex([first[4], first[5], first[6], first[7], second[1], second[2]]);
     }
 
-    private static string Number(byte[] digits, byte separator, byte a, byte b)
+    private static string Number(byte[] digits, byte separator, byte firstSuffix, byte secondSuffix)
     {
         var hex = ToHex(digits);
         // A suffix is added only when the separator byte is an ASCII space; otherwise the bare hex
         // digits are returned.
         if (separator != 0x20) return hex;
-        Span<char> name = stackalloc char[2];
-        name[0] = a is >= 0x20 and <= 0x7E ? (char)a : '?';
-        name[1] = b is >= 0x20 and <= 0x7E ? (char)b : '?';
-        var text = name.ToString().Trim();
+        Span<char> suffix = stackalloc char[2];
+        suffix[0] = firstSuffix is >= 0x20 and <= 0x7E ? (char)firstSuffix : '?';
+        suffix[1] = secondSuffix is >= 0x20 and <= 0x7E ? (char)secondSuffix : '?';
+        var text = suffix.ToString().Trim();
         // A suffix that is blank or entirely non-printable is dropped, e.g. bytes 41 20 give "… A"
         // and 01 02 gives the bare hex.
         return text is { Length: > 0 } and not "??" ? $"{hex} {text}" : hex;
