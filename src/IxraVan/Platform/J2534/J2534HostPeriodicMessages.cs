@@ -106,8 +106,8 @@ internal sealed class J2534HostPeriodicMessages : IDisposable
         ArgumentNullException.ThrowIfNull(lease);
         ArgumentNullException.ThrowIfNull(start);
         ArgumentNullException.ThrowIfNull(stop);
-        // ISO 15765 and ISO 15765 FD protocol ids.
-        if (protocol is 6u or 32773u)
+        // ISO 15765 and its pin-switched variant.
+        if (protocol is IxraVan.J2534.Constants.Protocol.ISO15765 or IxraVan.J2534.Constants.Protocol.ISO15765_PS)
         {
             // ISO 15765 scopes are checked by the ISO encoder, and every other protocol by the raw
             // CAN encoder; an unsupported id throws here.

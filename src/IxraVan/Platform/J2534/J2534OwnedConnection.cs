@@ -513,11 +513,11 @@ internal sealed class J2534OwnedConnection
         RequireOwnedChannel(channelId);
         EnsurePeriodicsReleased(channelId);
         var channel = _channelConfiguration[channelId];
-        // Flag bit 256 marks an extended-only channel; when no choice is given the periodic
+        // The 29-bit identifier flag marks an extended-only channel; when no choice is given the periodic
         // identifier width follows that bit.
-        bool extended = extendedIdentifiers ?? (channel.Flags & 256u) != 0;
+        bool extended = extendedIdentifiers ?? (channel.Flags & (uint)J2534NativeChannelFlags.Can29BitId) != 0;
         // An extended-only channel rejects an explicit request for standard identifiers.
-        if ((channel.Flags & 256u) != 0 && !extended)
+        if ((channel.Flags & (uint)J2534NativeChannelFlags.Can29BitId) != 0 && !extended)
         {
             throw new ArgumentException("An extended-only channel cannot send standard periodic frames.", nameof(extendedIdentifiers));
         }
@@ -605,7 +605,7 @@ internal sealed class J2534OwnedConnection
         // The surface must use the channel protocol, and an extended-only channel requires
         // extended identifiers.
         if (surface.ProtocolId != channel.Protocol
-            || ((channel.Flags & 256u) != 0 && !surface.ExtendedIdentifiers))
+            || ((channel.Flags & (uint)J2534NativeChannelFlags.Can29BitId) != 0 && !surface.ExtendedIdentifiers))
         {
             throw new ArgumentException("Raw CAN reply surface does not match the opened channel.", nameof(surface));
         }
